@@ -1,6 +1,7 @@
 using log4net;
 using NvidiaGPUDataCollector.Queries;
 using Renci.SshNet;
+using Renci.SshNet.Common;
 using System;
 using System.Threading.Tasks;
 
