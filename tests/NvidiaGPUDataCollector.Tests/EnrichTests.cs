@@ -12,7 +12,7 @@ namespace NvidiaGPUDataCollector.Tests
     /// </summary>
     public class EnrichTests
     {
-        private const string TwoGpusCsv = "index, name, uuid, driver_version, temperature.gpu, utilization.gpu [%], utilization.memory [%], memory.total [MiB], memory.free [MiB], memory.used [MiB], power.draw [W], power.limit [W], clocks.current.graphics [MHz], clocks.current.sm [MHz], clocks.current.memory [MHz], clocks.current.video [MHz], pstate, pci.bus_id, timestamp\n"
+        private const string TwoGpusCsv = ParserTests.CsvHeader + "\n"
             + "0, Tesla T4, GPU-a, 535.1, 40, 1 %, 1 %, 16384 MiB, 8192 MiB, 8192 MiB, 30 W, 70 W, 1590 MHz, 1590 MHz, 5000 MHz, 1470 MHz, P0, 00000000:65:00.0, t\n"
             + "3, Tesla T4, GPU-b, 535.1, 40, 1 %, 1 %, 16384 MiB, 8192 MiB, 8192 MiB, 30 W, 70 W, 1590 MHz, 1590 MHz, 5000 MHz, 1470 MHz, P0, 00000000:b3:00.0, t\n";
 

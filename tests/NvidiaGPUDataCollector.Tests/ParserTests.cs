@@ -8,7 +8,7 @@ namespace NvidiaGPUDataCollector.Tests
 {
     public class ParserTests
     {
-        private const string CsvHeader = "index, name, uuid, driver_version, temperature.gpu, utilization.gpu [%], utilization.memory [%], memory.total [MiB], memory.free [MiB], memory.used [MiB], power.draw [W], power.limit [W], clocks.current.graphics [MHz], clocks.current.sm [MHz], clocks.current.memory [MHz], clocks.current.video [MHz], pstate, pci.bus_id, timestamp";
+        internal const string CsvHeader = "index, name, uuid, driver_version, temperature.gpu, utilization.gpu [%], utilization.memory [%], memory.total [MiB], memory.free [MiB], memory.used [MiB], power.draw [W], power.limit [W], clocks.current.graphics [MHz], clocks.current.sm [MHz], clocks.current.memory [MHz], clocks.current.video [MHz], pstate, pci.bus_id, timestamp";
 
         [Fact]
         public void GpuParser_SkipsHeader_ReadsCrlf_StripsUnits_AndGivesNullForNa()
