@@ -31,24 +31,29 @@ public class NvidiaDataCollectorService
             throw new Exception(connectionResult.ErrorMessage);
         }
 
-        foreach (var handler in _queryHandlers)
-        { 
-            var response = await _connectionProvider.ExecuteCommand(handler);
-            if (!response.IsSuccess)
-            {
-                log.Error("Failed to execute command: " + handler.GetType().Name + ". Error: " + response.ErrorMessage);
+        try
+        {
+            foreach (var handler in _queryHandlers)
+            { 
+                var response = await _connectionProvider.ExecuteCommand(handler);
+                if (!response.IsSuccess)
+                {
+                    log.Error("Failed to execute command: " + handler.GetType().Name + ". Error: " + response.ErrorMessage);
+                }
+            }
+        
+            // Enrichment runs only after every response is stored, because enrichers read records that
+            // other handlers produced. Moving Enrich into the first loop would let a handler join
+            // against data that is not there yet.
+            foreach (var handler in _queryHandlers)
+            { 
+                handler.Enrich();
             }
         }
-        
-        // Enrichment runs only after every response is stored, because enrichers read records that
-        // other handlers produced. Moving Enrich into the first loop would let a handler join
-        // against data that is not there yet.
-        foreach (var handler in _queryHandlers)
-        { 
-            handler.Enrich();
+        finally
+        {
+            await _connectionProvider.Disconnect();
         }
-        
-        await _connectionProvider.Disconnect();
     }
     
     private static readonly ILog log = LogManager.GetLogger("NvidiaDataCollectorService");

@@ -13,16 +13,16 @@ namespace CollectGpuData
     {
         public static async Task<int> Main(string[] args)
         {
-            if (args.Length < 4 || !int.TryParse(args[1], out var port))
+            if (args.Length < 5 || !int.TryParse(args[1], out var port))
             {
-                Console.Error.WriteLine("usage: CollectGpuData HOST PORT USER PASSWORD");
+                Console.Error.WriteLine("usage: CollectGpuData HOST PORT USER PASSWORD HOST_KEY_FINGERPRINT");
                 return 2;
             }
 
             NvidiaGpuDataCollectorApi api;
             try
             {
-                api = new NvidiaGpuDataCollectorApi(new ConnectionSettings { Host = args[0], Port = port, Username = args[2], Password = args[3] });
+                api = new NvidiaGpuDataCollectorApi(new ConnectionSettings { Host = args[0], Port = port, Username = args[2], Password = args[3], HostKeyFingerprint = args[4] });
             }
             catch (ArgumentException e)
             {

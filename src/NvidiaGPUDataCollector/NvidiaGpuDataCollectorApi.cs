@@ -26,7 +26,7 @@ namespace NvidiaGPUDataCollector
         {
             _settings = settings;
 
-            var connectionProvider = new SSHConnectionProvider(_settings.Host, _settings.Port, _settings.Username, _settings.Password);
+            var connectionProvider = new SSHConnectionProvider(_settings.Host, _settings.Port, _settings.Username, _settings.Password, _settings.HostKeyFingerprint);
             _dataSource = new NvidiaModelDataSource();
             var handler = new NvidiaModelDataSourceHandler((NvidiaModelDataSource)_dataSource);
 
@@ -74,15 +74,19 @@ namespace NvidiaGPUDataCollector
         }
 
         /// <summary>
-        /// Uses its own provider only to test that a connection can be made. Any exception is
-        /// logged and reported as false instead of being thrown.
+        /// Uses its own provider only to test that a connection can be made, then disconnects it. Any
+        /// exception is logged and reported as false instead of being thrown.
         /// </summary>
         public async Task<bool> ValidateConnection()
         {
             try
             {
-                var connectionProvider = new SSHConnectionProvider(_settings.Host, _settings.Port, _settings.Username, _settings.Password);
+                var connectionProvider = new SSHConnectionProvider(_settings.Host, _settings.Port, _settings.Username, _settings.Password, _settings.HostKeyFingerprint);
                 var response = await connectionProvider.Connect();
+                if (response.IsSuccess)
+                {
+                    await connectionProvider.Disconnect();
+                }
 
                 return response.IsSuccess;
             }

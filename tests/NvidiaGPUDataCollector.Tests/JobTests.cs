@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using NvidiaGPUDataCollector.Models;
 using NvidiaGPUDataCollector.Queries;
+using NvidiaGPUDataCollector.Queries.Parsers;
 using NvidiaGPUTester.ConnectionProvider;
 using Xunit;
 
@@ -14,9 +18,18 @@ namespace NvidiaGPUDataCollector.Tests
     /// </summary>
     public class JobTests
     {
-        private static NvidiaGpuDataCollectorApi Api(string password = "nvsmi-pass", int port = 2222)
+        // Written by stubs/start-ssh-host, as ssh-keygen -l prints it.
+        private static readonly string HostKeyFingerprint = File.ReadAllText("/tmp/nvsmi-ssh-host/host-key-fingerprint").Trim();
+
+        private static NvidiaGpuDataCollectorApi Api(string password = "nvsmi-pass", int port = 2222, string fingerprint = null)
         {
-            return new NvidiaGpuDataCollectorApi(new ConnectionSettings { Host = "127.0.0.1", Port = port, Username = "nvsmi", Password = password });
+            return new NvidiaGpuDataCollectorApi(new ConnectionSettings { Host = "127.0.0.1", Port = port, Username = "nvsmi", Password = password, HostKeyFingerprint = fingerprint ?? HostKeyFingerprint });
+        }
+
+        private static int OpenConnectionsToTheHost()
+        {
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Count(c => c.RemoteEndPoint.Port == 2222 && c.State == TcpState.Established);
         }
 
         private static async Task<T[]> Collect<T>(NvidiaSmiQueryType type)
@@ -81,6 +94,7 @@ namespace NvidiaGPUDataCollector.Tests
         {
             var wrongPassword = await Api("wrong-pass").CollectAsync();
             var nothingListening = await Api(port: 2223).CollectAsync();
+            var otherHostKey = await Api(fingerprint: "SHA256:ohD8VZEXGWo6Ez8GSEJQ9WpafgLFsOfLOtGGQCQo6Og").CollectAsync();
 
             Assert.False(wrongPassword.IsSuccess);
             Assert.StartsWith("Authentication failed", wrongPassword.ErrorMessage);
@@ -89,12 +103,33 @@ namespace NvidiaGPUDataCollector.Tests
             Assert.NotEqual(default, wrongPassword.Timestamp);
             Assert.False(nothingListening.IsSuccess);
             Assert.NotEmpty(nothingListening.ErrorMessage);
+            Assert.False(otherHostKey.IsSuccess);
+        }
+
+        private class EnrichFailsHandler : NvidiaGpuHandler
+        {
+            public EnrichFailsHandler() : base(new NvidiaModelDataSourceHandler(new NvidiaModelDataSource()), new NvidiaGpuParser())
+            {
+            }
+
+            public override void Enrich() => throw new InvalidOperationException("Enrich failed");
+        }
+
+        [Fact]
+        public async Task CollectAsync_DisconnectsWhenAnEnrichPassThrows()
+        {
+            var provider = new SSHConnectionProvider("127.0.0.1", 2222, "nvsmi", "nvsmi-pass", HostKeyFingerprint);
+            var service = new NvidiaDataCollectorService(provider, new List<INvidiaSmiQueryHandler> { new EnrichFailsHandler() });
+
+            await Assert.ThrowsAsync<InvalidOperationException>(service.CollectAsync);
+            Assert.False(provider.IsConnected);
         }
 
         [Fact]
         public async Task ValidateConnection_TellsWhetherTheLoginWorks()
         {
             Assert.True(await Api().ValidateConnection());
+            Assert.Equal(0, OpenConnectionsToTheHost());
             Assert.False(await Api("wrong-pass").ValidateConnection());
         }
 

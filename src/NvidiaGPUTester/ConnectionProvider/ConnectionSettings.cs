@@ -9,5 +9,10 @@ namespace NvidiaGPUTester.ConnectionProvider
         public int Port { get; set; }
         public string Username { get; set; }
         public string Password { get; set; }
+        /// <summary>
+        /// The host key's SHA256 fingerprint as ssh-keygen -l prints it ("SHA256:..."). Only a host
+        /// with this key is trusted.
+        /// </summary>
+        public string HostKeyFingerprint { get; set; }
     }
 }

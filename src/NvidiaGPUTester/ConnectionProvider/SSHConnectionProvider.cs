@@ -15,10 +15,11 @@ namespace NvidiaGPUTester.ConnectionProvider
         private readonly int _port;
         private readonly string _username;
         private readonly string _password;
+        private readonly string _hostKeyFingerprint;
         private SshClient _client;
         public bool IsConnected { get; private set; }
 
-        public SSHConnectionProvider(string host, int port, string username, string password)
+        public SSHConnectionProvider(string host, int port, string username, string password, string hostKeyFingerprint)
         {
             if (string.IsNullOrWhiteSpace(host) || string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(password))
             {
@@ -29,6 +30,7 @@ namespace NvidiaGPUTester.ConnectionProvider
             _port = port;
             _username = username;
             _password = password;
+            _hostKeyFingerprint = hostKeyFingerprint;
         }
 
         public async Task<ConnectionProviderResponse> Connect()
@@ -59,7 +61,9 @@ namespace NvidiaGPUTester.ConnectionProvider
 
                 var connectionInfo = new ConnectionInfo(_host, _port, _username, passwordAuth, keyboardAuth);
 
+                _client?.Dispose();
                 _client = new SshClient(connectionInfo);
+                _client.HostKeyReceived += (sender, e) => e.CanTrust = "SHA256:" + e.FingerPrintSHA256 == _hostKeyFingerprint;
 
                 // Connect with a 15-second timeout
                 using (var cts = new System.Threading.CancellationTokenSource())
