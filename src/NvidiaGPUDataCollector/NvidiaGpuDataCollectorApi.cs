@@ -28,16 +28,16 @@ namespace NvidiaGPUDataCollector
 
             var connectionProvider = new SSHConnectionProvider(_settings.Host, _settings.Port, _settings.Username, _settings.Password, _settings.HostKeyFingerprint);
             _dataSource = new NvidiaModelDataSource();
-            var handler = new NvidiaModelDataSourceHandler((NvidiaModelDataSource)_dataSource);
+            var dataSourceHandler = new NvidiaModelDataSourceHandler((NvidiaModelDataSource)_dataSource);
 
             // This order sets the order the commands run in. Enrichment does not depend on it,
             // since it starts only after all queries have finished.
             var handlers = new List<INvidiaSmiQueryHandler>
             {
-                new NvidiaGpuHandler(handler, new NvidiaGpuParser()),
-                new NvidiaSmiSchedulerQueryHandler(handler, new NvidiaSmiSchedulerParser()),
-                new NvidiaVGpuHandler(handler, new NvidiaVGpuParser()),
-                new NvidiaSmiQueryExtensionHandler(handler, new NvidiaSmiQueryExtensionParser()),
+                new NvidiaGpuHandler(dataSourceHandler, new NvidiaGpuParser()),
+                new NvidiaSmiSchedulerQueryHandler(dataSourceHandler, new NvidiaSmiSchedulerParser()),
+                new NvidiaVGpuHandler(dataSourceHandler, new NvidiaVGpuParser()),
+                new NvidiaSmiQueryExtensionHandler(dataSourceHandler, new NvidiaSmiQueryExtensionParser()),
             };
             
             _collectorService = new NvidiaDataCollectorService(connectionProvider, handlers);
