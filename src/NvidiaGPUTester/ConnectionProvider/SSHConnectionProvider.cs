@@ -179,7 +179,7 @@ namespace NvidiaGPUTester.ConnectionProvider
             if (!IsConnected)
             {
                 log.Warn("Not connected to the server.");
-                response.ErrorMessage = $"Not connected to the server.";
+                response.ErrorMessage = "Not connected to the server.";
                 response.IsSuccess = false;
                 return response;
             }
