@@ -21,7 +21,7 @@ namespace NvidiaGPUDataCollector.Models
         public double? FBUsedMiB { get; set; }
         public double? FBFreeMiB { get; set; }
         /// <summary>
-        /// No parser shown here sets FBUsagePercent.
+        /// Set by NvidiaVGpuHandler.Enrich; no parser sets it.
         /// </summary>
         public double? FBUsagePercent { get; set; }
         public string VGpuUUId { get; set; }
